@@ -37,6 +37,9 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object o) => o.kept = true;
 
+        public static T[] FindObjectsOfType<T>() where T : Component =>
+            Engine.objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
+
         public static void Destroy(Object o, float t = 0f)
         {
             if (t > 0f) Engine.Later(o, Time.time + t);
