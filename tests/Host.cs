@@ -22,13 +22,26 @@ internal static class Host
 
     public static readonly string ConfigFile;
 
+    public static readonly string LoadLog;
+
     static Host()
     {
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), $"scp1507-tests-{Environment.ProcessId}");
         Directory.CreateDirectory(Paths.ConfigPath);
         ConfigFile = Path.Combine(Paths.ConfigPath, $"{Plugin.Guid}.cfg");
         File.WriteAllText(ConfigFile, $"[Enemy]\nHealth = {ConfiguredHealth}\n");
-        Chainloader.LoadPlugins(typeof(Plugin).Assembly);
+        TextWriter console = Console.Out;
+        StringWriter log = new();
+        Console.SetOut(log);
+        try
+        {
+            Chainloader.LoadPlugins(typeof(Plugin).Assembly);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        LoadLog = log.ToString();
     }
 
     /// <summary>

@@ -12,6 +12,8 @@ public class PluginTests
     {
         AI1507 bird = Host.Spawn(Host.Level(), Vector3.zero)[0];
 
+        Assert.Contains("[Info   :  SCP-1507] SCP-1507 loaded.", Host.LoadLog);
+
         Assert.Equal(Host.ConfiguredHealth, bird.GetComponent<EnemyHealth>().health);
         Assert.Equal(Host.ConfiguredHealth / 3, bird.GetComponent<EnemyHealth>().impactLightDamage);
         // Every setting is written back with its default, for the user to edit.
