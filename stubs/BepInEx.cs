@@ -81,8 +81,6 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         public T Value { get; set; }
-        public T DefaultValue { get; init; }
-        public string Description { get; init; }
     }
 
     /// <summary>
@@ -108,7 +106,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            ConfigEntry<T> entry = new() { Value = defaultValue, DefaultValue = defaultValue, Description = description };
+            ConfigEntry<T> entry = new() { Value = defaultValue };
             if (read.TryGetValue((section, key), out string text))
             {
                 try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }

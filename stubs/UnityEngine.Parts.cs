@@ -224,8 +224,6 @@ namespace UnityEngine
 
         public void SetFloat(string property, float value) => values[property] = value;
 
-        public Texture GetTexture(string property) => values.TryGetValue(property, out object value) ? (Texture)value : null;
-
         public Color GetColor(int id) => values.TryGetValue(Shader.NameOf(id), out object value) ? (Color)value : default;
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);

@@ -33,6 +33,26 @@ public class AI1507Tests
     }
 
     [Fact]
+    public void BirdsBesideTheLeaderLookZombieOrSquadByChanceElsePlain()
+    {
+        LevelGenerator level = Host.Level();
+        float zombie = Plugin.ZombieChance.Value, squad = Plugin.SquadChance.Value;
+        try
+        {
+            foreach ((float z, float q, string pattern) in new[] { (1f, 1f, "^SCP-1507 Zombie$"), (0f, 1f, "^SCP-1507 (NTF|Chaos)$"), (0f, 0f, "^SCP-1507$") })
+            {
+                (Plugin.ZombieChance.Value, Plugin.SquadChance.Value) = (z, q);
+                List<AI1507> birds = Host.Spawn(level, Vector3.zero, 0f);
+                Assert.All(birds.Skip(1), b => Assert.Matches(pattern, b.bodyRenderer.sharedMaterial.name.Replace(" (Instance)", "")));
+            }
+        }
+        finally
+        {
+            (Plugin.ZombieChance.Value, Plugin.SquadChance.Value) = (zombie, squad);
+        }
+    }
+
+    [Fact]
     public void AHurtBirdShakesCriesAndTurnsThePackOnTheNearestPlayerWithin8m()
     {
         LevelGenerator level = Host.Level();

@@ -57,7 +57,14 @@ public class PatchesTests
             Assert.InRange(birds.Count, Builder1507.GnomeGroup - 1, Builder1507.GnomeGroup + 1);
             Assert.Single(birds.Select(Host.PackOf).Distinct());
             Assert.True(packs.Add(Host.PackOf(birds[0])));
+            // The leader wears look 4 and the sunglasses; the rest go without.
+            Assert.StartsWith("SCP-1507 Leader", birds[0].bodyRenderer.sharedMaterial.name);
+            Assert.Equal(new[] { true }.Concat(birds.Skip(1).Select(_ => false)), birds.Select(b => b.glasses.activeInHierarchy));
+            Assert.All(birds.Skip(1), b => Assert.DoesNotContain("Leader", b.bodyRenderer.sharedMaterial.name));
         }
+        Assert.All(Object.FindObjectsOfType<AI1507>(), b => Assert.Equal(AI1507.State.Spawn, b.state));
+        Engine.Run(1.1f);
+        Assert.All(Object.FindObjectsOfType<AI1507>(), b => Assert.Equal(AI1507.State.Move, b.state));
         // The registered setup keeps all eight prefabs for the next spawn.
         Assert.Equal(8, Builder1507.Setup.spawnObjects.Count);
     }
