@@ -26,9 +26,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
-
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public static class Paths
@@ -136,10 +134,6 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void LogInfo(object data) => Write("Info", data);
-
-        public void LogWarning(object data) => Write("Warning", data);
-
-        public void LogError(object data) => Write("Error", data);
 
         /// <summary>
         /// The loader's console leaves debug lines out by default.

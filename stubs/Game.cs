@@ -141,7 +141,7 @@ public class EnemyParent : MonoBehaviour
     }
 }
 
-public enum EnemyState { Spawn, Roaming, Despawn }
+public enum EnemyState { Spawn, Despawn }
 
 public class Enemy : MonoBehaviour
 {

@@ -1,6 +1,6 @@
 // Stand-in for Photon (Photon.Pun, Photon.Realtime, ExitGames.Client.Photon), the game's network
 // layer: there is no network here. PhotonView.RPC runs the named [PunRPC] method on its own object
-// for All (and for MasterClient on the master), passing who sent it, and keeps each call it sent.
+// for All, passing who sent it, and keeps each call it sent.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,7 +29,7 @@ namespace ExitGames.Client.Photon
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { All, Others }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute { }
@@ -60,7 +60,7 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             Sent.Add(new EventData(methodName, target, parameters));
-            if (target == RpcTarget.Others || target == RpcTarget.MasterClient && !PhotonNetwork.IsMasterClient) return;
+            if (target == RpcTarget.Others) return;
             foreach (MonoBehaviour behaviour in cache ?? gameObject.components.OfType<MonoBehaviour>().ToArray())
             {
                 MethodInfo method = behaviour.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);

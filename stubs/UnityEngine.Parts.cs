@@ -120,16 +120,10 @@ namespace UnityEngine
         /// </summary>
         internal bool touching;
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            linearVelocity += mode switch
-            {
-                ForceMode.VelocityChange => force,
-                ForceMode.Impulse => force / mass,
-                ForceMode.Acceleration => force * Time.deltaTime,
-                _ => force * Time.deltaTime / mass
-            };
-        }
+        /// <summary>
+        /// Only a velocity change is asked for.
+        /// </summary>
+        public void AddForce(Vector3 force, ForceMode mode) => linearVelocity += force;
 
         /// <summary>
         /// Falls under gravity and lands on the top of the first box below.

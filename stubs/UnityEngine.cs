@@ -33,8 +33,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => base.GetHashCode();
 
-        public override string ToString() => name;
-
         public static void DontDestroyOnLoad(Object o) => o.kept = true;
 
         public static T[] FindObjectsOfType<T>() where T : Component =>

@@ -79,7 +79,7 @@ internal static class Host
     public static Enemy EnemyOf(AI1507 bird) => bird.GetComponent<Enemy>();
 
     public static T Get<T>(object target, string field) =>
-        (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+        (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
 
     public static IEnumerable<string> PlayedSince(int count) => AudioSource.Played.Skip(count).Select(p => p.clip.name);
 }
