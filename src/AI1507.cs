@@ -323,10 +323,10 @@ namespace SCP1507
                     {
                         PlayerAvatar target = pack.Target;
                         Vector3 p = target.transform.position;
-                        bool blind = pack.Sighted;
+                        bool sighted = pack.Sighted;
                         // When the pack has sight of the target, chase their live position;
                         // otherwise go to where they were last seen.
-                        Vector3 go = blind ? p : pack.LastSeenAt;
+                        Vector3 go = sighted ? p : pack.LastSeenAt;
                         // Beyond 3 m across the ground, head straight for the goal. Closer in,
                         // take this bird's slot offset around it.
                         Vector3 d = Flat(feet, go) > 3f ? go : go + pack.Slot(this, 0.32f, 0.55f);
@@ -339,7 +339,7 @@ namespace SCP1507
                         agent.SetDestination(d);
 
                         // If they're up on something, go up with them.
-                        if (blind)
+                        if (sighted)
                         {
                             // While Perched() drives the body, Squeeze() is skipped. TryJumpUp()
                             // returns early as long as airborne > 0.
@@ -659,14 +659,14 @@ namespace SCP1507
 
             // If we're barely moving across the ground, we've been pinned against
             // something — step off to one side and go round.
-            Vector3 real = er.rb.linearVelocity;
+            Vector3 velocity = er.rb.linearVelocity;
             if (sidestep > 0f)
             {
                 sidestep -= Time.deltaTime;
             }
             else
             {
-                Vector2 across = new Vector2(real.x, real.z);
+                Vector2 across = new Vector2(velocity.x, velocity.z);
                 // If the body moves at under 20% of the wanted speed for over 0.4 s, it turns 70°
                 // to alternating sides for 0.55 s.
                 if (strafe && across.magnitude < speed * 0.2f)
@@ -698,7 +698,7 @@ namespace SCP1507
             Vector3 to = strafe ? d.normalized * speed : Vector3.zero;
 
             // Ease the horizontal velocity towards the wanted one.
-            Vector3 force = Vector3.ClampMagnitude(new Vector3(to.x - real.x, 0f, to.z - real.z), 20f * Time.deltaTime);
+            Vector3 force = Vector3.ClampMagnitude(new Vector3(to.x - velocity.x, 0f, to.z - velocity.z), 20f * Time.deltaTime);
             er.rb.AddForce(force, ForceMode.VelocityChange);
         }
 
