@@ -88,7 +88,7 @@ internal static class Builder1507
         foreach (Animator animator in flamingo.GetComponentsInChildren<Animator>(true)) animator.enabled = false;
         foreach (Renderer renderer in flamingo.GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
         foreach (Light light in flamingo.GetComponentsInChildren<Light>(true)) light.enabled = false;
-        foreach (AudioSource source2 in flamingo.GetComponentsInChildren<AudioSource>(true)) source2.playOnAwake = false;
+        foreach (AudioSource audioSource in flamingo.GetComponentsInChildren<AudioSource>(true)) audioSource.playOnAwake = false;
         foreach (ParticleSystem particles in flamingo.GetComponentsInChildren<ParticleSystem>(true))
         {
             ParticleSystem.MainModule main = particles.main;
@@ -158,8 +158,8 @@ internal static class Builder1507
         model.transform.SetParent(pivot.transform, false);
         model.transform.localScale = Vector3.one * height;
         model.AddComponent<MeshFilter>().sharedMesh = Assets1507.Mesh("flamingo");
-        MeshRenderer renderer3 = model.AddComponent<MeshRenderer>();
-        renderer3.sharedMaterial = Looks[0];
+        MeshRenderer modelRenderer = model.AddComponent<MeshRenderer>();
+        modelRenderer.sharedMaterial = Looks[0];
 
         GameObject glasses = new("Sunglasses") { layer = layer };
         glasses.transform.SetParent(model.transform, false);
@@ -176,7 +176,7 @@ internal static class Builder1507
         AI1507 ai = enemy.gameObject.AddComponent<AI1507>();
         ai.pivot = pivot.transform;
         ai.body = model.transform;
-        ai.bodyRenderer = renderer3;
+        ai.bodyRenderer = modelRenderer;
         ai.glasses = glasses;
         ai.voice = voice;
         ai.soundHurt = gnomeHurt;
