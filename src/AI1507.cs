@@ -1200,24 +1200,23 @@ namespace SCP1507
             // Bow the body forward about its hinge just enough to fit underneath.
             float ceiling = Ceiling(now, height);
 
-            float am = 0f;
-            Quaternion q;
+            float bow = 0f;
             // Only bow once the roof is within 2% of full height. Above that, the target bow is 0
             // and duck eases back upright.
             if (ceiling < height * 1.02f)
             {
                 float hinge = 0.42f * height;
-                float bw = Mathf.Max(0f, ceiling - 0.06f - hinge);
+                float room = Mathf.Max(0f, ceiling - 0.06f - hinge);
                 float bodyLen = height - hinge;
                 // Bow angle from the hinge: the part of the body above the hinge must fit under
                 // the roof with 6 cm to spare, so cos(angle) = room / body length. With height 1,
                 // hinge 0.42 and body length 0.58: a ceiling at 0.8 leaves 0.32, a ratio of 0.55,
                 // so the bow is about 56°. The 0.12 floor caps the bow at about 83°.
-                am = Mathf.Acos(Mathf.Clamp(bw / bodyLen, 0.12f, 1f)) * Mathf.Rad2Deg;
+                bow = Mathf.Acos(Mathf.Clamp(room / bodyLen, 0.12f, 1f)) * Mathf.Rad2Deg;
             }
 
             // Ease into the bow, and straighten out once there's nothing overhead.
-            duck = Mathf.MoveTowards(duck, am, dt * 240f);
+            duck = Mathf.MoveTowards(duck, bow, dt * 240f);
 
             if (duck > 1f)
             {
@@ -1243,7 +1242,7 @@ namespace SCP1507
             // accumulate.
             pivot.localPosition = pivotHome + Vector3.up * bob;
 
-            q = Quaternion.Euler(lean, 0f, sway);
+            Quaternion q = Quaternion.Euler(lean, 0f, sway);
 
             // Rotate about the hinge point rather than the body's own origin.
             Vector3 a = Vector3.up * 0.42f * height;
