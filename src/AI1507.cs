@@ -935,27 +935,27 @@ namespace SCP1507
             bool leader = pack.IsLeader(this);
             // Look index into Builder1507.Looks: 4 for the leader. The squad roll is made only by
             // birds that failed the ZombieChance roll; the rest get 0.
-            int c = 0;
+            int lookIndex = 0;
             if (leader)
             {
-                c = 4;
+                lookIndex = 4;
             }
             else if (Random.value < Plugin.ZombieChance.Value)
             {
-                c = 1;
+                lookIndex = 1;
             }
             else if (Random.value < Plugin.SquadChance.Value)
             {
-                c = Random.value < 0.5f ? 2 : 3;
+                lookIndex = Random.value < 0.5f ? 2 : 3;
             }
 
             if (SemiFunc.IsMultiplayer())
             {
-                photonView.RPC(nameof(Scp1507_LookRPC), RpcTarget.All, c, leader);
+                photonView.RPC(nameof(Scp1507_LookRPC), RpcTarget.All, lookIndex, leader);
             }
             else
             {
-                Scp1507_LookRPC(c, leader);
+                Scp1507_LookRPC(lookIndex, leader);
             }
         }
 
@@ -1256,24 +1256,24 @@ namespace SCP1507
         // RPCs. Only the master client may send them.
         //
         [PunRPC]
-        public void Scp1507_AlertRPC(bool a, PhotonMessageInfo info = default)
+        public void Scp1507_AlertRPC(bool alerted, PhotonMessageInfo info = default)
         {
             // Clients change alert only through this RPC.
             if (!SemiFunc.MasterOnlyRPC(info))
             {
                 return;
             }
-            alert = a;
+            alert = alerted;
         }
 
         [PunRPC]
-        public void Scp1507_LookRPC(int l, bool leader, PhotonMessageInfo info = default)
+        public void Scp1507_LookRPC(int lookIndex, bool leader, PhotonMessageInfo info = default)
         {
             if (!SemiFunc.MasterOnlyRPC(info))
             {
                 return;
             }
-            look = l;
+            look = lookIndex;
             if (pivot)
             {
                 pivot.gameObject.SetActive(true);
@@ -1287,7 +1287,7 @@ namespace SCP1507
             Material[] m = Builder1507.Looks;
             // With no renderer, no looks, or an out-of-range index, the material stays as it is.
             // Pivot and glasses are still updated above.
-            if (!bodyRenderer || m == null || l < 0 || l >= m.Length)
+            if (!bodyRenderer || m == null || lookIndex < 0 || lookIndex >= m.Length)
             {
                 return;
             }
@@ -1298,7 +1298,7 @@ namespace SCP1507
             int prop = Shader.PropertyToID("_ColorOverlay");
             Color tint = sharedPrev && sharedPrev.HasProperty(prop) ? sharedPrev.GetColor(prop) : Color.red;
 
-            bodyRenderer.sharedMaterial = m[l];
+            bodyRenderer.sharedMaterial = m[lookIndex];
             // Reading .material makes this renderer its own copy of the new shared material. The
             // overlay colour and the health component's flash list are moved onto that copy, so
             // hurt flashes still show after the swap.
