@@ -627,7 +627,7 @@ namespace SCP1507
             }
 
             // Still down at the agent's level: nothing to do here.
-            if (er.transform.position.y - base.transform.position.y < 0.4f)
+            if (er.transform.position.y - transform.position.y < 0.4f)
             {
                 return false;
             }
@@ -1049,7 +1049,7 @@ namespace SCP1507
             across.y = 0f;
             across = across.sqrMagnitude > 0.01f ? across.normalized : Vector3.forward;
 
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            int mask = SemiFunc.LayerMaskGetVisionObstruct();
             float roof = 99f;
             foreach (float f in CeilingProbes)
             {
